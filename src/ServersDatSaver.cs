@@ -8,7 +8,7 @@ namespace norvitia.mt5
     public class ServersDatSaver
     {
         /// <summary>Serialize <paramref name="servers"/> with <paramref name="header"/> and write it to <paramref name="fileName"/>.</summary>
-        internal void Save(string fileName, Server[] servers, DatHeader header)
+        public void Save(string fileName, Server[] servers, DatHeader header)
         {
             // The whole file is built in memory first, so a failing serialization leaves any
             // existing file untouched.

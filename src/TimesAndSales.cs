@@ -26,4 +26,11 @@ namespace norvitia.mt5
         Buy,
         Sell
     }
+
+    /// <summary>
+    /// One trade of the times and sales feed; nothing in this library fills it yet.
+    /// </summary>
+    public class TimesAndSalesRecord
+    {
+    }
 }
