@@ -163,7 +163,10 @@ namespace norvitia.mt5
             }
         }
 
-        /// <summary>Closed and cancelled orders whose close time lies between from and to.</summary>
+        /// <summary>
+        /// Closed and cancelled orders whose close time lies between from and to, of one symbol unless it is null,
+        /// sorted by open time (the one sort there is), oldest first when ascending.
+        /// </summary>
         public async Task<OrderHistory> DownloadOrderHistoryAsync(DateTime from, DateTime to, OrderSort sort,
             bool ascending, string symbol, CancellationToken ct)
         {
