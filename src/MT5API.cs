@@ -29,7 +29,7 @@ namespace norvitia.mt5
     /// </summary>
     public class OpenOrders
     {
-        internal readonly ConcurrentDictionary<long, Order> bhw = new ConcurrentDictionary<long, Order>();
+        internal readonly ConcurrentDictionary<long, Order> byTicket = new ConcurrentDictionary<long, Order>();
     }
 
     internal static class api
@@ -49,7 +49,7 @@ namespace norvitia.mt5
         private int lastRequestId;
         private readonly ConcurrentDictionary<int, TaskCompletionSource<OrderInternal[]>> histories =
             new ConcurrentDictionary<int, TaskCompletionSource<OrderInternal[]>>();
-        internal readonly OpenOrders brp = new OpenOrders();
+        internal readonly OpenOrders openOrders = new OpenOrders();
         internal readonly ConcurrentDictionary<OnOrderProgress, byte> onOrderProgressDelegates = new ConcurrentDictionary<OnOrderProgress, byte>();
         internal readonly ConcurrentDictionary<OnOrderUpdate, byte> onOrderUpdateDelegates = new ConcurrentDictionary<OnOrderUpdate, byte>();
 
@@ -110,9 +110,9 @@ namespace norvitia.mt5
                     serverClock = p.Time - DateTime.UtcNow;
                     if (!welcome.Task.IsCompleted)
                     {
-                        brp.bhw.Clear();
+                        openOrders.byTicket.Clear();
                         foreach (var o in p.Orders)
-                            brp.bhw[o.TicketNumber] = new Order(o, this);
+                            openOrders.byTicket[o.TicketNumber] = new Order(o, this);
                         welcome.SetResult(true);
                     }
                     else if (p.HistoryId != 0 && histories.TryGetValue(p.HistoryId, out var history))
@@ -122,9 +122,9 @@ namespace norvitia.mt5
                         // The open list changes before the handlers hear of it.
                         var o = p.Update.OrderInternal;
                         if (o != null && o.CloseTime != default)
-                            brp.bhw.TryRemove(o.TicketNumber, out _);
+                            openOrders.byTicket.TryRemove(o.TicketNumber, out _);
                         else if (o != null)
-                            brp.bhw[o.TicketNumber] = new Order(o, this);
+                            openOrders.byTicket[o.TicketNumber] = new Order(o, this);
                         foreach (var handler in onOrderUpdateDelegates.Keys)
                             handler(this, p.Update);
                     }
@@ -222,7 +222,7 @@ namespace norvitia.mt5
             if (type == OrderType.Buy || type == OrderType.Sell)
             {
                 var market = new MarketCloseWaiterAsync(this, r.RequestId, TradeTimeout, ticket,
-                    brp.bhw.TryGetValue(ticket, out var position) && lots >= position.Lots);
+                    openOrders.byTicket.TryGetValue(ticket, out var position) && lots >= position.Lots);
                 Send(new Packet { Request = r }, market);
                 return market.WaitAsync();
             }

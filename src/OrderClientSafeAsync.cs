@@ -167,7 +167,7 @@ namespace norvitia.mt5
         {
             // Copies the values first so concurrent updates to the open orders collection do not
             // break the enumeration.
-            return Api.brp.bhw.Values.ToArray().FirstOrDefault(a.Matches);
+            return Api.openOrders.byTicket.Values.ToArray().FirstOrDefault(a.Matches);
         }
 
         private async Task<Order> FindInHistoryAsync(SendIdentity a, CancellationToken b)
@@ -232,7 +232,7 @@ namespace norvitia.mt5
             var notBefore = Api.ServerTime.AddMinutes(-2);
             // Captured before any attempt so later checks can compare against the volume the
             // position had before this close.
-            Api.brp.bhw.TryGetValue(ticket, out var position);
+            Api.openOrders.byTicket.TryGetValue(ticket, out var position);
             var initialLots = position?.Lots;
             Exception trade = null;
             for (int tried = 1; ; tried++)
@@ -255,7 +255,7 @@ namespace norvitia.mt5
 
         private CloseState CheckClose(long ticket, double lots, double? initialLots, out Order position)
         {
-            if (!Api.brp.bhw.TryGetValue(ticket, out position)) return CloseState.Gone;
+            if (!Api.openOrders.byTicket.TryGetValue(ticket, out position)) return CloseState.Gone;
             // Partial close is detected only when less than the initial volume was requested and
             // the remaining volume has dropped by at least that much, e.g. initial 1.0, close 0.3,
             // remaining at most 0.7 (with 1e-8 tolerance).
@@ -292,9 +292,9 @@ namespace norvitia.mt5
 
         private async Task<bool> WaitPositionGoneAsync(long a, CancellationToken b)
         {
-            if (await WaitGraceAsync(() => !Api.brp.bhw.ContainsKey(a), b).ConfigureAwait(false)) return true;
+            if (await WaitGraceAsync(() => !Api.openOrders.byTicket.ContainsKey(a), b).ConfigureAwait(false)) return true;
             await ReconnectAsync(b).ConfigureAwait(false);
-            return !Api.brp.bhw.ContainsKey(a);
+            return !Api.openOrders.byTicket.ContainsKey(a);
         }
 
         private async Task<Order> FindClosedInHistoryAsync(long ticket, DateTime notBefore, CancellationToken b)
@@ -357,7 +357,7 @@ namespace norvitia.mt5
                 if (modified) return;
                 // A ticket that has vanished can no longer be modified, so retrying is stopped
                 // rather than waiting for the timeout.
-                if (!Api.brp.bhw.ContainsKey(ticket))
+                if (!Api.openOrders.byTicket.ContainsKey(ticket))
                     throw new InvalidOperationException(string.Format(my.fdu(45774), ticket), trade);
                 if (IsTimedOut(started)) throw new TradeTimeoutException(
                     string.Format(my.fdu(45667), TradeTimeoutSafe / 1000), trade);
@@ -367,7 +367,7 @@ namespace norvitia.mt5
 
         private bool IsModified(long a, OrderType b, double c, double d, double e, double f, Expiration g)
         {
-            if (!Api.brp.bhw.TryGetValue(a, out var x)) return false;
+            if (!Api.openOrders.byTicket.TryGetValue(a, out var x)) return false;
             if (!AreEqual(x.StopLoss, d) || !AreEqual(x.TakeProfit, e)) return false;
             // For market positions only stop loss and take profit can change, so price, stop limit
             // and expiration are not compared.
