@@ -21,37 +21,37 @@ namespace norvitia.mt5
         {
             OutBuf buf = new OutBuf();
             // The header comes first and its Id selects the per-server layout used below.
-            buf.Add(jg.drg<DatHeader>(header, DatHeader.Size));
+            buf.Add(DatBlock.FromStruct<DatHeader>(header, DatHeader.Size));
             foreach (Server server in servers)
             {
                 // Ids 505 and 506 add a second access list after the first; 503 and 504 write only
                 // the first.
                 if (header.Id == 505u || header.Id == 506u)
                 {
-                    buf.Add(jg.drf<ServerInfoEx>(server.ServerInfoEx, ServerInfoEx.ear));
+                    buf.Add(DatBlock.FromRecord<ServerInfoEx>(server.ServerInfoEx, ServerInfoEx.Size));
                     // Each list is prefixed with its element count so a reader knows how many
                     // records follow.
                     buf.Add(server.Accesses.Length);
                     foreach (Access access in server.Accesses)
                     {
-                        buf.Add(jg.drf<AccessRec>(access.AccessRec, AccessRec.dtr));
-                        AddArray<AddressRec>(buf, access.Addresses, AddressRec.dvs);
+                        buf.Add(DatBlock.FromRecord<AccessRec>(access.AccessRec, AccessRec.Size));
+                        AddArray<AddressRec>(buf, access.Addresses, AddressRec.Size);
                     }
                     buf.Add(server.AccessesEx.Length);
                     foreach (AccessEx accessEx in server.AccessesEx)
                     {
-                        buf.Add(jg.drf<AccessRecEx>(accessEx.AccessRec, AccessRecEx.dua));
-                        AddArray<AddressRecEx>(buf, accessEx.Addresses, AddressRecEx.dvy);
+                        buf.Add(DatBlock.FromRecord<AccessRecEx>(accessEx.AccessRec, AccessRecEx.Size));
+                        AddArray<AddressRecEx>(buf, accessEx.Addresses, AddressRecEx.Size);
                     }
                 }
                 else if (header.Id == 503u || header.Id == 504u)
                 {
-                    buf.Add(jg.drf<ServerInfo>(server.ServerInfo, ServerInfo.ebe));
+                    buf.Add(DatBlock.FromRecord<ServerInfo>(server.ServerInfo, ServerInfo.Size));
                     buf.Add(server.Accesses.Length);
                     foreach (Access access in server.Accesses)
                     {
-                        buf.Add(jg.drf<AccessRec>(access.AccessRec, AccessRec.dtr));
-                        AddArray<AddressRec>(buf, access.Addresses, AddressRec.dvs);
+                        buf.Add(DatBlock.FromRecord<AccessRec>(access.AccessRec, AccessRec.Size));
+                        AddArray<AddressRec>(buf, access.Addresses, AddressRec.Size);
                     }
                 }
                 else
@@ -65,15 +65,15 @@ namespace norvitia.mt5
         }
 
         /// <summary>Write a count followed by each entry at a fixed stride.</summary>
-        private void AddArray<T0>(OutBuf buf, T0[] items, int size) where T0 : jf, new()
+        private void AddArray<T>(OutBuf buf, T[] items, int size) where T : DatRecord, new()
         {
             // An empty array still writes a zero count.
             buf.Add(items.Length);
-            foreach (T0 item in items)
+            foreach (T item in items)
             {
                 // Every entry is written at the same size, so records sit at a fixed stride after
                 // the count.
-                buf.Add(jg.drf<T0>(item, size));
+                buf.Add(DatBlock.FromRecord<T>(item, size));
             }
         }
     }

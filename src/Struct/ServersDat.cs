@@ -25,7 +25,7 @@ namespace norvitia.mt5.Struct
     }
 
     /// <summary>A record that writes its one text as UTF-16, cut to leave a closing zero.</summary>
-    public abstract class jf
+    public abstract class DatRecord
     {
         internal abstract string Text { get; }
 
@@ -36,10 +36,10 @@ namespace norvitia.mt5.Struct
         }
     }
 
-    internal static class jg
+    internal static class DatBlock
     {
         /// <summary>The bytes of a plain struct, in a block of size bytes.</summary>
-        internal static byte[] drg<T>(T value, int size) where T : struct
+        internal static byte[] FromStruct<T>(T value, int size) where T : struct
         {
             byte[] block = new byte[size];
             MemoryMarshal.Write(block, in value);
@@ -47,7 +47,7 @@ namespace norvitia.mt5.Struct
         }
 
         /// <summary>A record written into a block of size bytes.</summary>
-        internal static byte[] drf<T>(T record, int size) where T : jf
+        internal static byte[] FromRecord<T>(T record, int size) where T : DatRecord
         {
             byte[] block = new byte[size];
             record.Write(block);
@@ -82,44 +82,44 @@ namespace norvitia.mt5.Struct
         public AddressRecEx[] Addresses;
     }
 
-    public class ServerInfo : jf
+    public class ServerInfo : DatRecord
     {
-        public const int ebe = 128;
+        public const int Size = 128;
         public string ServerName;
         internal override string Text => ServerName;
     }
 
-    public class ServerInfoEx : jf
+    public class ServerInfoEx : DatRecord
     {
-        public const int ear = 256;
+        public const int Size = 256;
         public string ServerName;
         internal override string Text => ServerName;
     }
 
-    public class AccessRec : jf
+    public class AccessRec : DatRecord
     {
-        public const int dtr = 64;
+        public const int Size = 64;
         public string Name;
         internal override string Text => Name;
     }
 
-    public class AccessRecEx : jf
+    public class AccessRecEx : DatRecord
     {
-        public const int dua = 128;
+        public const int Size = 128;
         public string Name;
         internal override string Text => Name;
     }
 
-    public class AddressRec : jf
+    public class AddressRec : DatRecord
     {
-        public const int dvs = 64;
+        public const int Size = 64;
         public string Address;
         internal override string Text => Address;
     }
 
-    public class AddressRecEx : jf
+    public class AddressRecEx : DatRecord
     {
-        public const int dvy = 128;
+        public const int Size = 128;
         public string Address;
         internal override string Text => Address;
     }
