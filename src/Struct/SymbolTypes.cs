@@ -9,7 +9,7 @@ namespace norvitia.mt5.Struct
     {
     }
 
-    internal class jn
+    internal class AdviseTime
     {
     }
 }

@@ -11,7 +11,7 @@ namespace norvitia.mt5.Struct
         private string _symbol;
         private SymGroup _group;
         private SymbolSessions _sessions;
-        private jn _time;
+        private AdviseTime _time;
         private UpdateAction _action;
 
         public string Symbol
@@ -35,7 +35,7 @@ namespace norvitia.mt5.Struct
         /// <summary>
         /// Internal; not set by the constructor.
         /// </summary>
-        internal jn AdviseTime
+        internal AdviseTime AdviseTime
         {
             get { return _time; }
             set { _time = value; }
