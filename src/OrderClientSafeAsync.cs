@@ -65,7 +65,7 @@ namespace norvitia.mt5
             // same id is reused on every attempt so a retry can be matched to an earlier send.
             var unique = expertId != 0 ? expertId : NextUniqueId();
             var identity = new SendIdentity(unique, expertId != 0, symbol, type, lots, comment, Api.ServerTime);
-            Exception trade = null;
+            Exception error = null;
             for (int tried = 1; ; tried++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -75,14 +75,14 @@ namespace norvitia.mt5
                         sl, tp, deviation, comment, identity.ExpertId, fillPolicy, tradeType, stoplimit, expiration,
                         closeByTicket, placedType).ConfigureAwait(false);
                 }
-                catch (TradeTimeoutException x) { trade = x; }
-                catch (ConnectException x) { trade = x; }
+                catch (TradeTimeoutException x) { error = x; }
+                catch (ConnectException x) { error = x; }
                 // A timeout or lost connection does not mean the order failed, so before sending
                 // again it looks for the order to avoid opening it twice.
                 var found = await FindSentOrderAsync(identity, ct).ConfigureAwait(false);
                 if (found != null) return found;
                 if (IsTimedOut(started)) throw new TradeTimeoutException(
-                    string.Format(my.fdu(48630), TradeTimeoutSafe / 1000), trade);
+                    string.Format(my.fdu(48630), TradeTimeoutSafe / 1000), error);
                 // Delay grows 30 ms per attempt and is capped at 500 ms, e.g. attempt 3 waits 120
                 // ms.
                 await BackoffAsync(tried, ct).ConfigureAwait(false);
@@ -120,17 +120,17 @@ namespace norvitia.mt5
             /// volume, comment and open time also required; a generated id is assumed unique and
             /// matched on id alone.
             /// </summary>
-            public bool Matches(Order a) => a != null && a.ExpertId == ExpertId &&
-                (!IsExplicit || string.Equals(a.Symbol, Symbol, StringComparison.OrdinalIgnoreCase) &&
-                     SameSide(a.OrderType, RequestType) && Math.Abs(a.Lots - Lots) < 1e-8 && CommentsMatch(Comment, a.Comment) &&
-                     a.OpenTime >= NotBefore);
+            public bool Matches(Order order) => order != null && order.ExpertId == ExpertId &&
+                (!IsExplicit || string.Equals(order.Symbol, Symbol, StringComparison.OrdinalIgnoreCase) &&
+                     SameSide(order.OrderType, RequestType) && Math.Abs(order.Lots - Lots) < 1e-8 && CommentsMatch(Comment, order.Comment) &&
+                     order.OpenTime >= NotBefore);
 
-            private static bool SameSide(OrderType a, OrderType b) =>
-                a == b || (a == OrderType.Buy || a == OrderType.Sell) && IsBuy(a) == IsBuy(b);
+            private static bool SameSide(OrderType orderType, OrderType requestType) =>
+                orderType == requestType || (orderType == OrderType.Buy || orderType == OrderType.Sell) && IsBuy(orderType) == IsBuy(requestType);
 
-            private static bool IsBuy(OrderType a)
+            private static bool IsBuy(OrderType type)
             {
-                switch (a)
+                switch (type)
                 {
                     case OrderType.Buy:
                     case OrderType.BuyLimit:
@@ -140,8 +140,8 @@ namespace norvitia.mt5
                 }
             }
             // A prefix in either direction is a match
-            private static bool CommentsMatch(string a, string b) => string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b) ||
-                b.StartsWith(a, StringComparison.Ordinal) || a.StartsWith(b, StringComparison.Ordinal);
+            private static bool CommentsMatch(string sent, string found) => string.IsNullOrEmpty(sent) || string.IsNullOrEmpty(found) ||
+                found.StartsWith(sent, StringComparison.Ordinal) || sent.StartsWith(found, StringComparison.Ordinal);
         }
 
         private enum CloseState
@@ -152,42 +152,42 @@ namespace norvitia.mt5
         }
 
         // Looks for the sent order among open orders, reconnects if it does not show up, then searches history
-        private async Task<Order> FindSentOrderAsync(SendIdentity a, CancellationToken b)
+        private async Task<Order> FindSentOrderAsync(SendIdentity identity, CancellationToken ct)
         {
             Order found = null;
-            await WaitGraceAsync(() => (found = FindOpenOrder(a)) != null, b).ConfigureAwait(false);
+            await WaitGraceAsync(() => (found = FindOpenOrder(identity)) != null, ct).ConfigureAwait(false);
             if (found != null) return found;
-            await ReconnectAsync(b).ConfigureAwait(false);
-            found = FindOpenOrder(a);
+            await ReconnectAsync(ct).ConfigureAwait(false);
+            found = FindOpenOrder(identity);
             if (found != null) return found;
-            return await FindInHistoryAsync(a, b).ConfigureAwait(false);
+            return await FindInHistoryAsync(identity, ct).ConfigureAwait(false);
         }
 
-        private Order FindOpenOrder(SendIdentity a)
+        private Order FindOpenOrder(SendIdentity identity)
         {
             // Copies the values first so concurrent updates to the open orders collection do not
             // break the enumeration.
-            return Api.openOrders.byTicket.Values.ToArray().FirstOrDefault(a.Matches);
+            return Api.openOrders.byTicket.Values.ToArray().FirstOrDefault(identity.Matches);
         }
 
-        private async Task<Order> FindInHistoryAsync(SendIdentity a, CancellationToken b)
+        private async Task<Order> FindInHistoryAsync(SendIdentity identity, CancellationToken ct)
         {
             try
             {
-                using (var x = CancellationTokenSource.CreateLinkedTokenSource(b))
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
                     // At least one second is allowed for the history download even if its
                     // configured timeout is smaller.
-                    x.CancelAfter(Math.Max(1000, Api.DownloadOrderHistoryTimeout));
+                    timeout.CancelAfter(Math.Max(1000, Api.DownloadOrderHistoryTimeout));
                     // The window is widened by five minutes at each end to absorb clock
                     // differences between the two sides.
-                    var e = await Api.DownloadOrderHistoryAsync(
-                        a.NotBefore.AddMinutes(-5), Api.ServerTime.AddMinutes(5),
-                        OrderSort.OpenTime, true, null, x.Token).ConfigureAwait(false);
-                    return e?.Orders?.FirstOrDefault(a.Matches);
+                    var history = await Api.DownloadOrderHistoryAsync(
+                        identity.NotBefore.AddMinutes(-5), Api.ServerTime.AddMinutes(5),
+                        OrderSort.OpenTime, true, null, timeout.Token).ConfigureAwait(false);
+                    return history?.Orders?.FirstOrDefault(identity.Matches);
                 }
             }
-            catch (OperationCanceledException) when (b.IsCancellationRequested) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception) { return null; }
         }
 
@@ -234,7 +234,7 @@ namespace norvitia.mt5
             // position had before this close.
             Api.openOrders.byTicket.TryGetValue(ticket, out var position);
             var initialLots = position?.Lots;
-            Exception trade = null;
+            Exception error = null;
             for (int tried = 1; ; tried++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -243,12 +243,12 @@ namespace norvitia.mt5
                     return await Api.OrderCloseAsyncTask(ticket, symbol, price, lots, type, deviation, fillPolicy,
                         0, comment, closeByTicket, placedType).ConfigureAwait(false);
                 }
-                catch (TradeTimeoutException x) { trade = x; }
-                catch (ConnectException x) { trade = x; }
+                catch (TradeTimeoutException x) { error = x; }
+                catch (ConnectException x) { error = x; }
                 var closed = await ConfirmCloseAsync(ticket, lots, initialLots, position, notBefore, ct).ConfigureAwait(false);
                 if (closed != null) return closed;
                 if (IsTimedOut(started)) throw new TradeTimeoutException(
-                    string.Format(my.fdu(45324), TradeTimeoutSafe / 1000), trade);
+                    string.Format(my.fdu(45324), TradeTimeoutSafe / 1000), error);
                 await BackoffAsync(tried, ct).ConfigureAwait(false);
             }
         }
@@ -290,27 +290,27 @@ namespace norvitia.mt5
             }
         }
 
-        private async Task<bool> WaitPositionGoneAsync(long a, CancellationToken b)
+        private async Task<bool> WaitPositionGoneAsync(long ticket, CancellationToken ct)
         {
-            if (await WaitGraceAsync(() => !Api.openOrders.byTicket.ContainsKey(a), b).ConfigureAwait(false)) return true;
-            await ReconnectAsync(b).ConfigureAwait(false);
-            return !Api.openOrders.byTicket.ContainsKey(a);
+            if (await WaitGraceAsync(() => !Api.openOrders.byTicket.ContainsKey(ticket), ct).ConfigureAwait(false)) return true;
+            await ReconnectAsync(ct).ConfigureAwait(false);
+            return !Api.openOrders.byTicket.ContainsKey(ticket);
         }
 
-        private async Task<Order> FindClosedInHistoryAsync(long ticket, DateTime notBefore, CancellationToken b)
+        private async Task<Order> FindClosedInHistoryAsync(long ticket, DateTime notBefore, CancellationToken ct)
         {
             try
             {
-                using (var x = CancellationTokenSource.CreateLinkedTokenSource(b))
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
-                    x.CancelAfter(Math.Max(1000, Api.DownloadOrderHistoryTimeout));
-                    var e = await Api.DownloadOrderHistoryAsync(
+                    timeout.CancelAfter(Math.Max(1000, Api.DownloadOrderHistoryTimeout));
+                    var history = await Api.DownloadOrderHistoryAsync(
                         notBefore.AddMinutes(-5), Api.ServerTime.AddMinutes(5),
-                        OrderSort.OpenTime, true, null, x.Token).ConfigureAwait(false);
-                    return e?.Orders?.FirstOrDefault(o => o.Ticket == ticket && o.CloseTime >= notBefore);
+                        OrderSort.OpenTime, true, null, timeout.Token).ConfigureAwait(false);
+                    return history?.Orders?.FirstOrDefault(o => o.Ticket == ticket && o.CloseTime >= notBefore);
                 }
             }
-            catch (OperationCanceledException) when (b.IsCancellationRequested) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception) { return null; }
         }
 
@@ -335,7 +335,7 @@ namespace norvitia.mt5
             CancellationToken ct = default)
         {
             var started = DateTime.UtcNow;
-            Exception trade = null;
+            Exception error = null;
             for (int tried = 1; ; tried++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -345,8 +345,8 @@ namespace norvitia.mt5
                         expiration, comment).ConfigureAwait(false);
                     return;
                 }
-                catch (TradeTimeoutException x) { trade = x; }
-                catch (ConnectException x) { trade = x; }
+                catch (TradeTimeoutException x) { error = x; }
+                catch (ConnectException x) { error = x; }
                 var modified = await WaitGraceAsync(() => IsModified(ticket, type, price, sl, tp, stoplimit, expiration), ct)
                     .ConfigureAwait(false);
                 if (!modified)
@@ -358,61 +358,61 @@ namespace norvitia.mt5
                 // A ticket that has vanished can no longer be modified, so retrying is stopped
                 // rather than waiting for the timeout.
                 if (!Api.openOrders.byTicket.ContainsKey(ticket))
-                    throw new InvalidOperationException(string.Format(my.fdu(45774), ticket), trade);
+                    throw new InvalidOperationException(string.Format(my.fdu(45774), ticket), error);
                 if (IsTimedOut(started)) throw new TradeTimeoutException(
-                    string.Format(my.fdu(45667), TradeTimeoutSafe / 1000), trade);
+                    string.Format(my.fdu(45667), TradeTimeoutSafe / 1000), error);
                 await BackoffAsync(tried, ct).ConfigureAwait(false);
             }
         }
 
-        private bool IsModified(long a, OrderType b, double c, double d, double e, double f, Expiration g)
+        private bool IsModified(long ticket, OrderType type, double price, double sl, double tp, double stoplimit, Expiration expiration)
         {
-            if (!Api.openOrders.byTicket.TryGetValue(a, out var x)) return false;
-            if (!AreEqual(x.StopLoss, d) || !AreEqual(x.TakeProfit, e)) return false;
+            if (!Api.openOrders.byTicket.TryGetValue(ticket, out var order)) return false;
+            if (!AreEqual(order.StopLoss, sl) || !AreEqual(order.TakeProfit, tp)) return false;
             // For market positions only stop loss and take profit can change, so price, stop limit
             // and expiration are not compared.
-            if (b == OrderType.Buy || b == OrderType.Sell) return true;
-            if (!AreEqual(x.OpenPrice, c)) return false;
+            if (type == OrderType.Buy || type == OrderType.Sell) return true;
+            if (!AreEqual(order.OpenPrice, price)) return false;
             // A zero stop limit or null expiration means that field was not part of the request
             // and is not checked.
-            if (f != 0 && !AreEqual(x.StopLimitPrice, f)) return false;
-            if (g != null && x.ExpirationTime != g.DateTime) return false;
+            if (stoplimit != 0 && !AreEqual(order.StopLimitPrice, stoplimit)) return false;
+            if (expiration != null && order.ExpirationTime != expiration.DateTime) return false;
             return true;
         }
 
         private static bool AreEqual(double a, double b) => Math.Abs(a - b) < 1e-8;
 
-        private async Task<bool> WaitGraceAsync(Func<bool> a, CancellationToken b)
+        private async Task<bool> WaitGraceAsync(Func<bool> condition, CancellationToken ct)
         {
             var until = DateTime.UtcNow.AddMilliseconds(LateReplyGraceMs);
-            while (!a())
+            while (!condition())
             {
                 // Stops early when disconnected, because no updates can arrive until the
                 // connection is restored.
                 if (DateTime.UtcNow >= until || !Api.Connected) return false;
                 // Checks every 250 ms; cancellation ends the wait with an exception.
-                await Task.Delay(250, b).ConfigureAwait(false);
+                await Task.Delay(250, ct).ConfigureAwait(false);
             }
             return true;
         }
 
-        private bool IsTimedOut(DateTime a)
+        private bool IsTimedOut(DateTime started)
         {
             // The timeout budget is spent overall; a fixed number of retries would let the call take
             // many times longer than asked when every attempt keeps timing out
-            return (DateTime.UtcNow - a).TotalMilliseconds >= TradeTimeoutSafe;
+            return (DateTime.UtcNow - started).TotalMilliseconds >= TradeTimeoutSafe;
         }
 
         /// <summary>Drops the connection and connects again</summary>
-        private async Task ReconnectAsync(CancellationToken b)
+        private async Task ReconnectAsync(CancellationToken ct)
         {
-            b.ThrowIfCancellationRequested();
+            ct.ThrowIfCancellationRequested();
             // Disconnect errors are ignored because the goal is only to start a fresh connection.
             try { Api.Disconnect(); } catch (Exception) { }
             await Api.ConnectAsync().ConfigureAwait(false);
         }
 
-        private static Task BackoffAsync(int a, CancellationToken b) => Task.Delay(Math.Min(500, 30 + a * 30), b);
+        private static Task BackoffAsync(int attempt, CancellationToken ct) => Task.Delay(Math.Min(500, 30 + attempt * 30), ct);
 
         /// <summary>
         /// Wrapper of MT5API pending order delete
@@ -427,7 +427,7 @@ namespace norvitia.mt5
             CancellationToken ct = default)
         {
             var started = DateTime.UtcNow;
-            Exception trade = null;
+            Exception error = null;
             for (int tried = 1; ; tried++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -439,12 +439,12 @@ namespace norvitia.mt5
                         0, null, 0, PlacedType.Manually).ConfigureAwait(false);
                     return;
                 }
-                catch (TradeTimeoutException x) { trade = x; }
-                catch (ConnectException x) { trade = x; }
+                catch (TradeTimeoutException x) { error = x; }
+                catch (ConnectException x) { error = x; }
                 // The ticket leaving the open list counts as a successful delete.
                 if (await WaitPositionGoneAsync(ticket, ct).ConfigureAwait(false)) return;
                 if (IsTimedOut(started)) throw new TradeTimeoutException(
-                    string.Format(my.fdu(45727), TradeTimeoutSafe / 1000), trade);
+                    string.Format(my.fdu(45727), TradeTimeoutSafe / 1000), error);
                 await BackoffAsync(tried, ct).ConfigureAwait(false);
             }
         }
