@@ -89,7 +89,6 @@ namespace norvitia.mt5
             if (disposed)
                 return;
             disposed = true;
-            byte _;
             // Removing the handlers keeps the client from holding this instance and calling it
             // after the wait ends.
             client.onOrderProgressDelegates.TryRemove(OrderProgressHandler, out _);

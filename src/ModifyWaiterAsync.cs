@@ -65,7 +65,6 @@ namespace norvitia.mt5
             if (disposed)
                 return;
             disposed = true;
-            byte _;
             client.onOrderProgressDelegates.TryRemove(OrderProgressHandler, out _);
             // Called once, after the task finished, so the timer callback no longer matters.
             timer.Dispose();

@@ -80,7 +80,6 @@ namespace norvitia.mt5
             if (disposed)
                 return;
             disposed = true;
-            byte _;
             client.onOrderProgressDelegates.TryRemove(OrderProgressHandler, out _);
             client.onOrderUpdateDelegates.TryRemove(OrderUpdateHandler, out _);
             // The disposed flag makes repeated calls, from WaitAsync and the caller, harmless.

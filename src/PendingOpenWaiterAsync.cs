@@ -97,8 +97,8 @@ namespace norvitia.mt5
             if (e.Progress != ConnectProgress.Disconnect && e.Progress != ConnectProgress.Exception)
                 return;
             // Example: an error message "reset" gives "...: disconnected by reset".
-            string ex = e.Exception != null ? " by " + e.Exception.Message : "";
-            tcs.TrySetException(new ConnectException(string.Format("PendingOpenWaiterAsync request {0}: disconnected{1}", requestId, ex)));
+            string reason = e.Exception != null ? " by " + e.Exception.Message : "";
+            tcs.TrySetException(new ConnectException(string.Format("PendingOpenWaiterAsync request {0}: disconnected{1}", requestId, reason)));
         }
 
         /// <summary>
@@ -148,7 +148,6 @@ namespace norvitia.mt5
             if (disposed)
                 return;
             disposed = true;
-            byte _;
             client.onOrderProgressDelegates.TryRemove(OrderProgressHandler, out _);
             client.onOrderUpdateDelegates.TryRemove(OrderUpdateHandler, out _);
             // Unhooks the connection handler as well, or the client would keep this instance
